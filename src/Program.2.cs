@@ -24,19 +24,20 @@ namespace AuPropMonFull
         private static XrayPoint[] NormalizeXray(JsonElement root, DateTimeOffset now)
         {
             if (root.ValueKind != JsonValueKind.Array) return Array.Empty<XrayPoint>();
-            // Only the 0.05-0.4nm channel is kept. Duplicate timestamps keep the first row.
+            // Only the 0.1-0.8nm channel, the one flare classes are read from, is kept. Duplicate
+            // timestamps keep the last row.
             // Ordinal order of the "O" strings is time order while they share one offset.
             return root.EnumerateArray()
-                .Where(row => string.Equals(Text(row, "energy"), "0.05-0.4nm", StringComparison.OrdinalIgnoreCase))
+                .Where(row => string.Equals(Text(row, "energy"), "0.1-0.8nm", StringComparison.OrdinalIgnoreCase))
                 .Select(row => new
                 {
                     Time = ParseUtc(Text(row, "time_tag")),
                     Flux = Number(row, "flux")
                 })
                 .Where(row => row.Time != null && row.Time <= now.AddMinutes(5) && row.Flux != null && row.Flux >= 1e-10 && row.Flux <= 1d)
-                .Select(row => new XrayPoint { Time = row.Time!.Value.ToString("O"), Flux = row.Flux!.Value })
+                .Select(row => new XrayPoint(row.Time!.Value.ToString("O"), row.Flux!.Value))
                 .GroupBy(row => row.Time, StringComparer.Ordinal)
-                .Select(group => group.First())
+                .Select(group => group.Last())
                 .OrderBy(row => row.Time, StringComparer.Ordinal)
                 .ToArray();
         }
@@ -51,19 +52,20 @@ namespace AuPropMonFull
         {
             if (root.ValueKind != JsonValueKind.Array) return Array.Empty<KpForecastPoint>();
             // "observed" takes precedence over "origin". Only "predicted" rows from 15 minutes ago
-            // to 4.5 days ahead survive, so the stored Source is always "predicted".
+            // to 4 days ahead survive. Of rows sharing a time, the highest Kp wins.
             return root.EnumerateArray()
                 .Select(row => new
                 {
                     Time = ParseUtc(Text(row, "time_tag")),
                     Kp = Number(row, "kp"),
-                    Source = Text(row, "observed") ?? Text(row, "origin")
+                    Source = Text(row, "observed") ?? Text(row, "origin"),
+                    Scale = BoundedText(row, "noaa_scale", 32)
                 })
-                .Where(row => row.Time != null && row.Time >= now.AddMinutes(-15) && row.Time <= now.AddDays(4.5) && row.Kp != null && row.Kp >= 0 && row.Kp <= 9 && row.Source != null
+                .Where(row => row.Time != null && row.Time >= now.AddMinutes(-15) && row.Time <= now.AddDays(4) && row.Kp != null && row.Kp >= 0 && row.Kp <= 9 && row.Source != null
                     && string.Equals(row.Source, "predicted", StringComparison.OrdinalIgnoreCase))
-                .Select(row => new KpForecastPoint { Time = row.Time!.Value.ToString("O"), Kp = row.Kp!.Value, Source = row.Source!.ToLowerInvariant() })
+                .Select(row => new KpForecastPoint(row.Time!.Value.ToString("O"), row.Kp!.Value, row.Scale))
                 .GroupBy(row => row.Time, StringComparer.Ordinal)
-                .Select(group => group.First())
+                .Select(group => group.OrderByDescending(row => row.Kp).First())
                 .OrderBy(row => row.Time, StringComparer.Ordinal)
                 .ToArray();
         }

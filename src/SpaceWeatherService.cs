@@ -126,7 +126,7 @@ internal sealed partial class SpaceWeatherService
     /// qualifying sample, returns (null, null, null). Values past the end of the times array are
     /// skipped.
     /// </summary>
-    static (double? value, string time, string status) LastParallelValue(
+    static (double? Value, string Time, string Status) LastParallelValue(
         System.Text.Json.JsonElement root,
         string valuesName,
         string timesName,
@@ -202,9 +202,9 @@ internal sealed partial class SpaceWeatherService
             TimeSpan.FromHours(48));
         return System.Text.Json.JsonSerializer.Serialize(new
         {
-            value = result.value,
-            time = result.time,
-            status = result.status
+            value = result.Value,
+            time = result.Time,
+            status = result.Status
         });
     }
 
