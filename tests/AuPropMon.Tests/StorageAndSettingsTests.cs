@@ -41,11 +41,11 @@ public sealed class StorageAndSettingsTests
     }
 
     [Fact]
-    public void AtomicWritesLeaveOneWholeContentAndNoTemporaryFile()
+    public async Task AtomicWritesLeaveOneWholeContentAndNoTemporaryFile()
     {
         var target = Path.Combine(_temporary, "state.json");
         var contents = Enumerable.Range(0, 12).Select(index => new string((char)('A' + index), 8192)).ToArray();
-        Task.WhenAll(contents.Select(content => AtomicFile.WriteAllTextAsync(target, content))).GetAwaiter().GetResult();
+        await Task.WhenAll(contents.Select(content => AtomicFile.WriteAllTextAsync(target, content)));
         Assert.Contains(File.ReadAllText(target), contents);
 
         // A target that is a folder makes the move fail; the temporary file still goes.
