@@ -191,14 +191,13 @@ internal sealed partial class SpaceWeatherService
             using var document = JsonDocument.Parse(json);
             var root = document.RootElement;
             if (root.ValueKind != JsonValueKind.Object || Coordinates(root).Length == 0) return false;
-            DateTimeOffset? Time(string name) => root.TryGetProperty(name, out var value) && value.ValueKind != JsonValueKind.Null
-                ? (value.ValueKind == JsonValueKind.String ? ParseUtc(value.GetString()!) : null) ?? DateTimeOffset.MaxValue
-                : null;
-            var observed = Time("Observation Time");
-            var forecast = Time("Forecast Time");
+            // Each time may be absent or null; when present as text it must be readable.
+            bool Readable(string name) => !root.TryGetProperty(name, out _) || IsNullableUtc(root, name);
+            if (!Readable("Observation Time") || !Readable("Forecast Time")) return false;
+            var observed = ParseUtc(Text(root, "Observation Time")!);
+            var forecast = ParseUtc(Text(root, "Forecast Time")!);
             var latest = DateTimeOffset.UtcNow.AddHours(24);
-            return (observed is null || observed <= latest) && (forecast is null || forecast <= latest)
-                && !(observed is not null && forecast is not null && forecast < observed);
+            return !(observed > latest) && !(forecast > latest) && !(forecast < observed);
         }
         catch (JsonException)
         {
@@ -229,7 +228,7 @@ internal sealed partial class SpaceWeatherService
             if (line.Length == 0 || line[0] is ':' or '#') continue;
             var match = OutlookRow.Match(line);
             if (!match.Success
-                || !DateTimeOffset.TryParseExact(Regex.Replace(match.Groups["date"].Value, @"\s+", " "), "yyyy MMM d", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var date)
+                || !DateTimeOffset.TryParseExact(match.Groups["date"].Value, "yyyy MMM d", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AllowInnerWhite, out var date)
                 || date <= previous
                 || !int.TryParse(match.Groups["flux"].Value, CultureInfo.InvariantCulture, out var flux) || flux is < 40 or > 500
                 || !int.TryParse(match.Groups["ap"].Value, CultureInfo.InvariantCulture, out var ap) || ap is < 0 or > 400

@@ -126,16 +126,11 @@ function render(p) {
     ['durationMilliseconds', 'Duration (ms)'], ['error', 'Error']], p.sourceStatus);
 }
 
-function flareClass(flux) {
-  const i = Math.min(4, Math.max(0, Math.floor(Math.log10(flux)) + 8));
-  return 'ABCMX'[i] + (flux / Math.pow(10, i - 8)).toFixed(1);
-}
-
 function renderXray(series) {
   const points = series.filter(s => s && s.flux > 0 && !isNaN(Date.parse(s.time)));
   const last = points[points.length - 1];
   $('xray-latest').textContent = last
-    ? 'Latest: ' + fmt(last.flux) + ' W/m² (' + flareClass(last.flux) + ') at ' + fmt(last.time)
+    ? 'Latest: ' + fmt(last.flux) + ' W/m² at ' + fmt(last.time)
     : 'No X-ray data.';
   const c = $('xray-plot'), g = c.getContext('2d'), w = c.width, h = c.height, left = 30, bottom = 20;
   g.clearRect(0, 0, w, h);
