@@ -15,7 +15,7 @@ internal static class AtomicFile
         try
         {
             File.WriteAllText(temporary, contents, new UTF8Encoding(false));
-            File.Move(temporary, path, overwrite: true);
+            MoveOver(temporary, path);
         }
         finally
         {
@@ -32,11 +32,29 @@ internal static class AtomicFile
         try
         {
             await File.WriteAllBytesAsync(temporary, bytes);
-            File.Move(temporary, path, overwrite: true);
+            MoveOver(temporary, path);
         }
         finally
         {
             TryDelete(temporary);
+        }
+    }
+
+    // On Windows the move is refused while another write's move holds the target for an instant,
+    // so it is tried a few times; the last refusal is thrown.
+    private static void MoveOver(string temporary, string path)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                File.Move(temporary, path, overwrite: true);
+                return;
+            }
+            catch (Exception error) when (error is UnauthorizedAccessException or IOException && attempt < 5)
+            {
+                Thread.Sleep(20 * attempt);
+            }
         }
     }
 

@@ -98,6 +98,8 @@ internal sealed partial class SpaceWeatherService
                 catch (Exception error)
                 {
                     LogSourceFailure(HmiImageUrl, error);
+                    // The read itself counted as a success; a body refused by its check is a failed read.
+                    if (error is InvalidDataException) RecordSourceFailure(HmiImageUrl, 0, error);
                     lock (SlowCacheLock) SlowAttemptTimes["sdo-hmi"] = DateTimeOffset.UtcNow;
                 }
             }

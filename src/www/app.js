@@ -40,7 +40,8 @@ function fmt(v) {
     return Math.abs(v) < 0.01 ? v.toExponential(2) : String(Math.round(v * 100) / 100);
   }
   if (typeof v === 'string' && ISO.test(v)) {
-    const t = Date.parse(v);
+    // Text without an offset is UTC, as the service reads it.
+    const t = Date.parse(/(Z|[+-]\d\d:?\d\d)$/i.test(v) ? v : v + 'Z');
     if (!isNaN(t)) return new Date(t).toISOString().slice(0, 16).replace('T', ' ') + ' UTC';
   }
   return typeof v === 'object' ? JSON.stringify(v) : String(v);

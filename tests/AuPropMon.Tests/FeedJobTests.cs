@@ -86,6 +86,12 @@ public sealed class FeedJobTests
     public async Task GetAsyncBuildsThePayloadFromTheFeedsAndFallsBackToTheLastGoodOne()
     {
         ServeAllFeeds();
+        // The outlook answers with an HTML page: it is refused, its source shows as failed, and
+        // the saved copy is shown instead.
+        const string outlook = "services.swpc.noaa.gov/text/27-day-outlook.txt";
+        Directory.CreateDirectory(Path.Combine(AppDataPaths.DataDirectory, "cache"));
+        File.Move(Path.Combine(_root, outlook), Path.Combine(AppDataPaths.DataDirectory, "cache", "noaa-27-day-outlook.txt"));
+        Serve(outlook, "<html>maintenance</html>");
         var service = new SpaceWeatherService();
 
         var first = await service.GetAsync("3 nap", CancellationToken.None);
@@ -113,6 +119,9 @@ public sealed class FeedJobTests
             Assert.Equal(2, root.GetProperty("aurora").GetProperty("points").GetArrayLength());
             Assert.Equal(120, root.GetProperty("solarSummary").GetProperty("sunspotNumber").GetDouble());
             Assert.Equal(3, root.GetProperty("outlook27").GetProperty("points").GetArrayLength());
+            var outlookStatus = root.GetProperty("sourceStatus").EnumerateArray().Single(status => status.GetProperty("source").GetString() == outlook);
+            Assert.Equal("error", outlookStatus.GetProperty("status").GetString());
+            Assert.Contains("content check", outlookStatus.GetProperty("error").GetString());
         }
 
         // A missing wind feed and a broken magnetic body: the summary products still complete the

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -34,5 +35,31 @@ public sealed class PackagedFilesTests
         var wav = File.ReadAllBytes(Path.Combine(Root, "www", "Alarm.wav"));
         Assert.Equal(("RIFF", "data"), (Encoding.ASCII.GetString(wav, 0, 4), Encoding.ASCII.GetString(wav, 36, 4)));
         Assert.InRange((double)BitConverter.ToInt32(wav, 40) / BitConverter.ToInt32(wav, 28), 0.5, 60);
+    }
+
+    [Fact]
+    public void ThePackageCheckAcceptsTheListedFilesAndRefusesAChangedOne()
+    {
+        // As App.Main calls it: a manifest beside the program lists every file outside data/ and
+        // logs/, where the other tests write.
+        var manifest = Path.Combine(Root, "MANIFEST.sha256");
+        var lines = Directory.GetFiles(Root)
+            .Concat(Directory.GetDirectories(Root).Where(directory => Path.GetFileName(directory) is not ("data" or "logs"))
+                .SelectMany(directory => Directory.GetFiles(directory, "*", SearchOption.AllDirectories)))
+            .Where(file => file != manifest)
+            .Select(file => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(file))) + "  " + Path.GetRelativePath(Root, file).Replace(Path.DirectorySeparatorChar, '/'))
+            .ToArray();
+        try
+        {
+            File.WriteAllLines(manifest, lines);
+            Assert.Equal(0, SelfTest.VerifyPackageIntegrity());
+            lines[0] = new string('0', 64) + lines[0][64..];
+            File.WriteAllLines(manifest, lines);
+            Assert.Equal(48, SelfTest.VerifyPackageIntegrity());
+        }
+        finally
+        {
+            File.Delete(manifest);
+        }
     }
 }
