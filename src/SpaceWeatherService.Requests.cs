@@ -87,8 +87,8 @@ internal sealed partial class SpaceWeatherService
             {
                 try
                 {
-                    var bytes = await ReadWithRetriesAsync(HmiImageUrl, cancellationToken, 30, 2, body => body);
-                    if (!IsValidJpeg(bytes)) throw new InvalidDataException("The SDO HMI image is not a valid JPEG.");
+                    var bytes = await ReadWithRetriesAsync(HmiImageUrl, cancellationToken, 30, 2,
+                        body => IsValidJpeg(body) ? body : throw new InvalidDataException("The SDO HMI image is not a valid JPEG."));
                     Directory.CreateDirectory(_cacheDirectory);
                     await AtomicFile.WriteAllBytesAsync(path, bytes);
                     lock (SlowCacheLock) SlowAttemptTimes.Remove("sdo-hmi");
@@ -98,8 +98,6 @@ internal sealed partial class SpaceWeatherService
                 catch (Exception error)
                 {
                     LogSourceFailure(HmiImageUrl, error);
-                    // The read itself counted as a success; a body refused by its check is a failed read.
-                    if (error is InvalidDataException) RecordSourceFailure(HmiImageUrl, 0, error);
                     lock (SlowCacheLock) SlowAttemptTimes["sdo-hmi"] = DateTimeOffset.UtcNow;
                 }
             }
