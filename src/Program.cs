@@ -120,15 +120,15 @@ internal sealed partial class SpaceWeatherService
         var flares = ParseFlares(flareDoc.RootElement, now);
         // Only readings from 0 to 9 with a usable timestamp count. The newest one wins. If none
         // pass, the result is the default element.
-        var kp = kpDoc.RootElement.EnumerateArray()
+        var kp = kpDoc.RootElement.AsRows()
             .Where(row => { var k = Number(row, "Kp"); return k is >= 0 and <= 9 && IsUsableMeasurementTime(Text(row, "time_tag"), now); })
             .OrderByDescending(row => ParseUtc(Text(row, "time_tag")))
             .FirstOrDefault();
-        var speedProduct = speedDoc.RootElement.EnumerateArray()
+        var speedProduct = speedDoc.RootElement.AsRows()
             .Where(row => { var v = Number(row, "proton_speed"); return v is >= 150 and <= 3000 && IsUsableMeasurementTime(Text(row, "time_tag"), now); })
             .OrderByDescending(row => ParseUtc(Text(row, "time_tag")))
             .FirstOrDefault();
-        var magProduct = magDoc.RootElement.EnumerateArray()
+        var magProduct = magDoc.RootElement.AsRows()
             .Where(row => { var v = Number(row, "bz_gsm"); return v is >= -200 and <= 200 && IsUsableMeasurementTime(Text(row, "time_tag"), now); })
             .OrderByDescending(row => ParseUtc(Text(row, "time_tag")))
             .FirstOrDefault();

@@ -77,11 +77,13 @@ internal sealed partial class SpaceWeatherService
     [SuppressMessage("Major Code Smell", "S1067:Expressions should not be too complex", Justification = "The retained three-day-forecast selection rules are explicit and deliberately preserved; class-wide behavioral tests cover their interaction.")]
     private static IReadOnlyList<KpForecastPoint> NormalizeKpForecast(JsonDocument document)
     {
-        // Of the rows sharing a timestamp, the one with the highest Kp wins.
+        // Rows without a parsable time are dropped. Of the rows sharing a timestamp, the one with
+        // the highest Kp wins.
         return document.RootElement.AsRows()
             // NOAA publishes 0-9. The strict comparison also removes NaN before any sorting.
             .Where(row => Text(row, "observed") == "predicted" && Number(row, "kp") is >= 0 and <= 9)
             .Select(row => (Time: ParseUtc(Text(row, "time_tag")), Kp: Number(row, "kp"), Condition: BoundedText(row, "noaa_scale", 32)))
+            .Where(point => point.Time != null)
             .Select(point => new KpForecastPoint(
                 point.Time!.Value.ToString("O", CultureInfo.InvariantCulture),
                 point.Kp!.Value,

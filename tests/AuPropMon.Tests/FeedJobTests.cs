@@ -124,10 +124,11 @@ public sealed class FeedJobTests
             Assert.Contains("content check", outlookStatus.GetProperty("error").GetString());
         }
 
-        // A missing wind feed and a broken magnetic body: the summary products still complete the
-        // payload, and both failures show in sourceStatus.
+        // A missing wind feed, a broken magnetic body and a NOAA Kp error object: the summary
+        // products and GFZ still complete the payload, and the failures show in sourceStatus.
         File.Delete(Path.Combine(_root, "services.swpc.noaa.gov/json/rtsw/rtsw_wind_1m.json"));
         Serve("services.swpc.noaa.gov/json/rtsw/rtsw_mag_1m.json", "{broken");
+        Serve("services.swpc.noaa.gov/products/noaa-planetary-k-index.json", new { error = "maintenance" });
         var second = await service.GetAsync("3 nap", CancellationToken.None);
         Assert.False(second.FromCache);
         using (var payload = JsonDocument.Parse(second.Json))
