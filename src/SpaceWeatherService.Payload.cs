@@ -121,15 +121,15 @@ internal sealed partial class SpaceWeatherService
         // Only readings from 0 to 9 with a usable timestamp count. The newest one wins. If none
         // pass, the result is the default element.
         var kp = kpDoc.RootElement.AsRows()
-            .Where(row => { var k = Number(row, "Kp"); return k is >= 0 and <= 9 && IsUsableMeasurementTime(Text(row, "time_tag"), now); })
+            .Where(row => Number(row, "Kp") is >= 0 and <= 9 && IsUsableMeasurementTime(Text(row, "time_tag"), now))
             .OrderByDescending(row => ParseUtc(Text(row, "time_tag")))
             .FirstOrDefault();
         var speedProduct = speedDoc.RootElement.AsRows()
-            .Where(row => { var v = Number(row, "proton_speed"); return v is >= 150 and <= 3000 && IsUsableMeasurementTime(Text(row, "time_tag"), now); })
+            .Where(row => Number(row, "proton_speed") is >= 150 and <= 3000 && IsUsableMeasurementTime(Text(row, "time_tag"), now))
             .OrderByDescending(row => ParseUtc(Text(row, "time_tag")))
             .FirstOrDefault();
         var magProduct = magDoc.RootElement.AsRows()
-            .Where(row => { var v = Number(row, "bz_gsm"); return v is >= -200 and <= 200 && IsUsableMeasurementTime(Text(row, "time_tag"), now); })
+            .Where(row => Number(row, "bz_gsm") is >= -200 and <= 200 && IsUsableMeasurementTime(Text(row, "time_tag"), now))
             .OrderByDescending(row => ParseUtc(Text(row, "time_tag")))
             .FirstOrDefault();
         var gfzLatest = LastParallelValue(gfzDoc.RootElement, "Kp", "datetime", "status", now, TimeSpan.FromHours(48));
@@ -183,57 +183,57 @@ internal sealed partial class SpaceWeatherService
         var windTime = ParseUtc(Text(preferredWind, "time_tag"));
         var magneticTime = ParseUtc(Text(preferredMagnetic, "time_tag"));
         var shockAnchor = windTime ?? magneticTime;
-        var shockSeconds = shockAnchor?.ToString("O", CultureInfo.InvariantCulture);
+        var shockTime = shockAnchor?.ToString("O", CultureInfo.InvariantCulture);
         // The baseline is the set of rows 8 to 15 minutes older than the newest reading of the
         // same feed. Their median is compared against that newest reading. If no row falls in the
         // window, the median and every jump built from it stay null.
-        var recent = speedSeries.Where(row => { var age = AgeMinutes(windTime, Text(row, "time_tag")); return age is >= 8 and <= 15; }).ToArray();
-        var baseline = magneticSeries.Where(row => { var age = AgeMinutes(magneticTime, Text(row, "time_tag")); return age is >= 8 and <= 15; }).ToArray();
-        var before = Median(recent.Select(row => Number(row, "proton_speed")));
-        var beforeDensity = Median(recent.Select(row => Number(row, "proton_density")));
-        var beforeBt = Median(baseline.Select(row => Number(row, "bt")));
+        var speedBaseline = speedSeries.Where(row => AgeMinutes(windTime, Text(row, "time_tag")) is >= 8 and <= 15).ToArray();
+        var magneticBaseline = magneticSeries.Where(row => AgeMinutes(magneticTime, Text(row, "time_tag")) is >= 8 and <= 15).ToArray();
+        var before = Median(speedBaseline.Select(row => Number(row, "proton_speed")));
+        var beforeDensity = Median(speedBaseline.Select(row => Number(row, "proton_density")));
+        var beforeBt = Median(magneticBaseline.Select(row => Number(row, "bt")));
         var after = Number(preferredWind, "proton_speed");
         var afterDensity = Number(preferredWind, "proton_density");
         var afterBt = Number(preferredMagnetic, "bt");
         var bz = Number(preferredMagnetic, "bz_gsm");
         var aligned = SourcesAligned(preferredWind, preferredMagnetic);
         // The Bt jump is only computed when both feeds agree per SourcesAligned and their newest
-        // timestamps are at most 5 minutes apart. Otherwise magneticShift is null.
+        // timestamps are at most 5 minutes apart. Otherwise btJump is null.
         var simultaneous = aligned && windTime.HasValue && magneticTime.HasValue
             && Math.Abs((windTime.Value - magneticTime.Value).TotalMinutes) <= 5;
-        var shockSpeed = after - before;
+        var speedJump = after - before;
         // The baseline density has a floor of 0.1, so a zero baseline cannot divide by zero. A
         // baseline of 0.05 with a latest value of 5 gives 5 / 0.1 = 50. The ratio is capped at
         // 10000.
-        var jump = afterDensity.HasValue && beforeDensity.HasValue ? Math.Min(10000, afterDensity.Value / Math.Max(.1, beforeDensity.Value)) : (double?)null;
-        var magneticShift = simultaneous ? afterBt - beforeBt : null;
+        var densityRatio = afterDensity.HasValue && beforeDensity.HasValue ? Math.Min(10000, afterDensity.Value / Math.Max(.1, beforeDensity.Value)) : (double?)null;
+        var btJump = simultaneous ? afterBt - beforeBt : null;
         // 1.6726e-6 * n * v² is the proton mass scaled so that density in cm⁻³ and speed in km/s
         // give nPa. For n = 5 and v = 400, that is 1.6726e-6 * 5 * 160000, or about 1.34. The
         // result is capped at 10000.
-        var postShock = after.HasValue && afterDensity.HasValue
+        var postShockPressure = after.HasValue && afterDensity.HasValue
             ? Math.Min(10000, 1.6726e-6 * afterDensity.Value * after.Value * after.Value)
             : (double?)null;
-        var preShock = before.HasValue && beforeDensity.HasValue ? 1.6726e-6 * beforeDensity * before * before : null;
+        var preShockPressure = before.HasValue && beforeDensity.HasValue ? 1.6726e-6 * beforeDensity * before * before : null;
         // The pre-shock pressure has a floor of 0.01 before dividing, and the ratio is capped at
         // 10000.
-        var pressureJump = preShock.HasValue && postShock.HasValue ? Math.Min(10000, postShock.Value / Math.Max(.01, preShock.Value)) : (double?)null;
+        var pressureRatio = preShockPressure.HasValue && postShockPressure.HasValue ? Math.Min(10000, postShockPressure.Value / Math.Max(.01, preShockPressure.Value)) : (double?)null;
         // Minutes = 1.5e6 / speed / 60. At 400 the speed gives 3750 s, which is 62.5 minutes, and
         // Math.Round rounds that half to even, giving 62. Speed is at least 150 because the wind
         // filter keeps only 150 to 3000, so the division never hits zero.
-        int? standoff = after.HasValue
+        int? transitMinutes = after.HasValue
             ? (int)Math.Round(1.5e6 / after.Value / 60.0)
             : null;
-        var impactEta = windTime.HasValue && standoff.HasValue
-            ? windTime.Value.AddMinutes(standoff.Value).ToString("O")
+        var earthEta = windTime.HasValue && transitMinutes.HasValue
+            ? windTime.Value.AddMinutes(transitMinutes.Value).ToString("O")
             : null;
-        var score = CalculateShockScore(shockSpeed, jump, magneticShift, pressureJump, bz, simultaneous);
-        var speedContext = speedSeries.Where(row => { var age = AgeMinutes(windTime, Text(row, "time_tag")); return age is >= 90 and <= 180; })
+        var score = CalculateShockScore(speedJump, densityRatio, btJump, pressureRatio, bz, simultaneous);
+        var speedContext = speedSeries.Where(row => AgeMinutes(windTime, Text(row, "time_tag")) is >= 90 and <= 180)
             .Select(row => Number(row, "proton_speed"))
             .ToArray();
         var sustainedMinutes = SustainedSpeedMinutes(speedSeries, windTime, 450);
         // The context speed is the median of rows 90 to 180 minutes before the newest one.
         // Compression counts if either ratio reaches 1.5, and a null ratio compares false.
-        var hssStream = ClassifyHighSpeedStream(after, Median(speedContext), sustainedMinutes, jump >= 1.5 || pressureJump >= 1.5, score, shockSeconds,
+        var highSpeedStream = ClassifyHighSpeedStream(after, Median(speedContext), sustainedMinutes, densityRatio >= 1.5 || pressureRatio >= 1.5, score, shockTime,
             BoundedText(preferredWind, "source", MaximumCmeInteractionCandidates) ?? "unknown");
         var ovation = Coordinates(ovationDoc.RootElement);
         var ovationObserved = ParseUtc(Text(ovationDoc.RootElement, "Observation Time"))?.ToString("O", CultureInfo.InvariantCulture);
@@ -258,9 +258,9 @@ internal sealed partial class SpaceWeatherService
             flares,
             solarSummary = new
             {
-                sunspotNumber = summary.Item1,
-                solarFlux = summary.Item2,
-                time = summary.Item3
+                sunspotNumber = summary.Sunspots,
+                solarFlux = summary.Flux,
+                time = summary.Time
             },
             outlook27 = ParseOutlook27(outlook),
             dataQuality = new
@@ -271,8 +271,8 @@ internal sealed partial class SpaceWeatherService
                 hp30 = Quality(hp30Latest.Time, 90),
                 solarWind = Quality(Text(preferredWind, "time_tag") ?? Text(speedProduct, "time_tag"), 15),
                 magnetic = Quality(Text(preferredMagnetic, "time_tag") ?? Text(magProduct, "time_tag"), 15),
-                solarIndices = Quality(summary.Item3, 2160),
-                aurora = ovation.Length == 0 ? (object)Missing() : Quality(ovationForecast ?? ovationObserved, 90),
+                solarIndices = Quality(summary.Time, 2160),
+                aurora = ovation.Length == 0 ? Missing() : Quality(ovationForecast ?? ovationObserved, 90),
                 cme = Quality(SlowCacheSavedAt("donki-cme")?.ToString("O", CultureInfo.InvariantCulture), 60),
                 solarEvents = Quality(SlowCacheSavedAt("donki-flare")?.ToString("O", CultureInfo.InvariantCulture), 60)
             },
@@ -288,11 +288,11 @@ internal sealed partial class SpaceWeatherService
             {
                 kp = liveKp,
                 kpTime = liveKpTime,
-                kpStatus = gfzLatest.Item3 ?? "estimated",
+                kpStatus = gfzLatest.Status ?? "estimated",
                 kpSource = gfzLatest.Value.HasValue ? "GFZ Potsdam" : "NOAA SWPC",
                 hp30 = hp30Latest.Value,
                 hp30Time = hp30Latest.Time,
-                hp30Status = hp30Latest.Item3,
+                hp30Status = hp30Latest.Status,
                 speed = windSpeed,
                 speedTime = Text(speedProduct, "time_tag") ?? Text(preferredWind, "time_tag"),
                 bz = bzNow,
@@ -303,19 +303,19 @@ internal sealed partial class SpaceWeatherService
             {
                 score,
                 level = score >= 65 ? "high" : score >= 35 ? "watch" : "quiet",
-                time = shockSeconds,
+                time = shockTime,
                 source = Source(preferredWind, preferredMagnetic),
                 windSource = BoundedText(preferredWind, "source", MaximumCmeInteractionCandidates) ?? "unknown",
                 magSource = BoundedText(preferredMagnetic, "source", MaximumCmeInteractionCandidates) ?? "unknown",
                 activeSelection = activeWindRows.Length != 0 || activeMagRows.Length != 0,
                 sourceAligned = aligned,
-                transitMinutes = standoff,
-                earthEta = impactEta,
-                speedJump = shockSpeed,
-                densityRatio = jump,
-                btJump = magneticShift,
-                pressure = postShock,
-                pressureRatio = pressureJump,
+                transitMinutes,
+                earthEta,
+                speedJump,
+                densityRatio,
+                btJump,
+                pressure = postShockPressure,
+                pressureRatio,
                 density = afterDensity,
                 bz,
                 bt = afterBt,
@@ -323,7 +323,7 @@ internal sealed partial class SpaceWeatherService
                     BoundedNumberOrDefault(preferredWind, "overall_quality", 0, 100, 0),
                     BoundedNumberOrDefault(preferredMagnetic, "overall_quality", 0, 100, 0))
             },
-            highSpeedStream = HighSpeedStreamPayload(hssStream),
+            highSpeedStream = HighSpeedStreamPayload(highSpeedStream),
             sourceStatus = SourceStatusSnapshot(),
             cmes,
             solarEvents = donkiFlares
