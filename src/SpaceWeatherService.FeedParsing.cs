@@ -175,7 +175,7 @@ namespace AuPropMonFull
                 .GroupBy(row => row.time, StringComparer.Ordinal)
                 .Select(group => group.OrderByDescending(row => row.flux).First())
                 .OrderByDescending(row => ParseUtc(row.time))
-                .Take(MaximumCmeInteractionCandidates)
+                .Take(200)
                 .Cast<object>()
                 .ToArray();
         }
@@ -205,7 +205,7 @@ namespace AuPropMonFull
                 .GroupBy(item => item.id!, StringComparer.Ordinal)
                 .Select(group => group.OrderByDescending(item => item.peak).First())
                 .OrderByDescending(item => item.peak)
-                .Take(MaximumCmeAnalyses)
+                .Take(100)
                 .Select(item => new { id = item.id, time = item.peak!.Value.ToString("O", CultureInfo.InvariantCulture), activeRegion = item.activeRegion, sourceLocation = item.sourceLocation, flareClass = item.flareClass })
                 .Cast<object>()
                 .ToArray();

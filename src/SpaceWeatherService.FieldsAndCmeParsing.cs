@@ -131,7 +131,7 @@ internal sealed partial class SpaceWeatherService
         var number = Number(item, "activeRegionNum");
         // Only whole numbers from 1 to 99999 are kept.
         if (number is not >= 1 or > 99999 || number != Math.Truncate(number.Value)) number = null;
-        return new CmeModel(id, startText, BoundedText(item, "sourceLocation", MaximumCmeAnalyses),
+        return new CmeModel(id, startText, BoundedText(item, "sourceLocation", 100),
             number, linked, speed!.Value, latitude, longitude, halfAngle,
             BoundedText(selected, "type", 40), halfAngle >= 60,
             latitudeVec is not null && halfAngle is not null && latitudeVec <= halfAngle.Value,

@@ -38,10 +38,10 @@ internal sealed partial class SpaceWeatherService
         var magTask = ReadOptionalAsync("https://services.swpc.noaa.gov/products/summary/solar-wind-mag-field.json", cancellationToken);
         // The Kp window covers the last 48 hours and the Hp30 window the last 24. Both end at the
         // same moment, gfzEnd.
-        var gfzStart = Uri.EscapeDataString(nowMinus(TimeSpan.FromHours(48)));
-        var gfzEnd = Uri.EscapeDataString(nowMinus(TimeSpan.Zero));
+        var gfzStart = Uri.EscapeDataString(NowMinus(TimeSpan.FromHours(48)));
+        var gfzEnd = Uri.EscapeDataString(NowMinus(TimeSpan.Zero));
         var gfzTask = ReadOptionalObjectAsync($"https://kp.gfz.de/app/json/?start={gfzStart}&end={gfzEnd}&index=Kp", cancellationToken);
-        var hp30Start = Uri.EscapeDataString(nowMinus(TimeSpan.FromHours(24)));
+        var hp30Start = Uri.EscapeDataString(NowMinus(TimeSpan.FromHours(24)));
         var hp30Task = ReadOptionalObjectAsync($"https://kp.gfz.de/app/json/?start={hp30Start}&end={gfzEnd}&index=Hp30", cancellationToken);
         var ovationTask = ReadMemoryThrottledOptionalObjectAsync(
             "ovation",
@@ -234,7 +234,7 @@ internal sealed partial class SpaceWeatherService
         // The context speed is the median of rows 90 to 180 minutes before the newest one.
         // Compression counts if either ratio reaches 1.5, and a null ratio compares false.
         var highSpeedStream = ClassifyHighSpeedStream(after, Median(speedContext), sustainedMinutes, densityRatio >= 1.5 || pressureRatio >= 1.5, score, shockTime,
-            BoundedText(preferredWind, "source", MaximumCmeInteractionCandidates) ?? "unknown");
+            BoundedText(preferredWind, "source", 200) ?? "unknown");
         var ovation = Coordinates(ovationDoc.RootElement);
         var ovationObserved = ParseUtc(Text(ovationDoc.RootElement, "Observation Time"))?.ToString("O", CultureInfo.InvariantCulture);
         var ovationForecast = ParseUtc(Text(ovationDoc.RootElement, "Forecast Time"))?.ToString("O", CultureInfo.InvariantCulture);
@@ -305,8 +305,8 @@ internal sealed partial class SpaceWeatherService
                 level = score >= 65 ? "high" : score >= 35 ? "watch" : "quiet",
                 time = shockTime,
                 source = Source(preferredWind, preferredMagnetic),
-                windSource = BoundedText(preferredWind, "source", MaximumCmeInteractionCandidates) ?? "unknown",
-                magSource = BoundedText(preferredMagnetic, "source", MaximumCmeInteractionCandidates) ?? "unknown",
+                windSource = BoundedText(preferredWind, "source", 200) ?? "unknown",
+                magSource = BoundedText(preferredMagnetic, "source", 200) ?? "unknown",
                 activeSelection = activeWindRows.Length != 0 || activeMagRows.Length != 0,
                 sourceAligned = aligned,
                 transitMinutes,

@@ -84,7 +84,7 @@ sealed partial class SpaceWeatherService
 
     static bool IsValidSolarEventPayload(JsonElement events, DateTimeOffset fetchedAt)
     {
-        if (events.ValueKind != JsonValueKind.Array || events.GetArrayLength() > MaximumCmeAnalyses) return false;
+        if (events.ValueKind != JsonValueKind.Array || events.GetArrayLength() > 100) return false;
         var identifiers = new HashSet<string>(StringComparer.Ordinal);
         DateTimeOffset? previous = null;
         foreach (var solarEvent in events.EnumerateArray())
@@ -180,7 +180,7 @@ sealed partial class SpaceWeatherService
         // 27 outlook points are allowed.
         if (outlook.ValueKind != JsonValueKind.Object || !IsNullableText(outlook, "issued")
             || !IsNullableUtc(outlook, "issuedAt")
-            || (Text(outlook, "source")?.Length ?? int.MaxValue) > MaximumCmeInteractionCandidates
+            || (Text(outlook, "source")?.Length ?? int.MaxValue) > 200
             || !outlook.TryGetProperty("points", out var points) || points.ValueKind != JsonValueKind.Array
             || points.GetArrayLength() > 27)
         {
@@ -220,9 +220,9 @@ sealed partial class SpaceWeatherService
     {
         if (shock.ValueKind != JsonValueKind.Object || !IsBoundedInteger(shock, "score", 0, 100)
             || Text(shock, "level") is not ("quiet" or "watch" or "high") || !IsNullableUtc(shock, "time")
-            || !IsNullableUtc(shock, "earthEta") || !IsShortText(shock, "source", MaximumCmeInteractionCandidates)
-            || !IsShortText(shock, "windSource", MaximumCmeInteractionCandidates)
-            || !IsShortText(shock, "magSource", MaximumCmeInteractionCandidates)
+            || !IsNullableUtc(shock, "earthEta") || !IsShortText(shock, "source", 200)
+            || !IsShortText(shock, "windSource", 200)
+            || !IsShortText(shock, "magSource", 200)
             || !IsBooleanValue(shock, "activeSelection")
             || (shock.TryGetProperty("sourceAligned", out _) && !IsBooleanValue(shock, "sourceAligned"))
             || Number(shock, "quality") is not { } quality || quality < 0 || quality > 100
@@ -272,7 +272,7 @@ sealed partial class SpaceWeatherService
             || stayedValue > 720 || stayedValue != Math.Truncate(stayedValue)
             || !IsBooleanValue(stream, "compression")
             || !IsBooleanValue(stream, "possibleCoronalHoleOrigin")
-            || !IsShortText(stream, "source", MaximumCmeInteractionCandidates);
+            || !IsShortText(stream, "source", 200);
         if (invalidShape) return false;
         var speed = Number(stream, "speed");
         var baselineSpeed = Number(stream, "baselineSpeed");

@@ -17,7 +17,7 @@ internal sealed partial class SpaceWeatherService
                 || !IsShortText(item, "id", 160)
                 || Number(item, "speed") is not ({ } speed and >= 100 and <= 5000)
                 || !IsShortText(item, "note", 1000)
-                || !IsNullableShortText(item, "sourceLocation", MaximumCmeAnalyses)
+                || !IsNullableShortText(item, "sourceLocation", 100)
                 || !IsNullableShortText(item, "linkedFlare", 160)
                 || !IsNullableShortText(item, "type", 40)
                 || !IsNullableBoundedNumber(item, "latitude", -90, 90)

@@ -113,7 +113,7 @@ internal sealed partial class SpaceWeatherService
     /// Formats whole seconds only, with a literal Z. The value is UTC because it starts from
     /// UtcNow.
     /// </summary>
-    static string nowMinus(TimeSpan age)
+    static string NowMinus(TimeSpan age)
     {
         var value = System.DateTimeOffset.UtcNow.Subtract(age);
         return value.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
@@ -405,7 +405,7 @@ internal sealed partial class SpaceWeatherService
     static bool IsValidAuroraPayload(System.Text.Json.JsonElement aurora, DateTimeOffset fetchedAt)
     {
         if (aurora.ValueKind != System.Text.Json.JsonValueKind.Object ||
-            !IsShortText(aurora, "source", MaximumCmeInteractionCandidates) ||
+            !IsShortText(aurora, "source", 200) ||
             !IsNullableUtc(aurora, "observationTime") ||
             !IsNullableUtc(aurora, "forecastTime") ||
             !aurora.TryGetProperty("points", out var points) ||
@@ -457,7 +457,7 @@ internal sealed partial class SpaceWeatherService
     static bool IsValidMetricsPayload(System.Text.Json.JsonElement metrics, DateTimeOffset fetchedAt)
     {
         // kp, speed and bz must be present numbers within their ranges.
-        if (!IsShortText(metrics, "kpSource", MaximumCmeAnalyses) ||
+        if (!IsShortText(metrics, "kpSource", 100) ||
             Number(metrics, "kp") is not { } kp ||
             kp is < 0 or > 9 ||
             Number(metrics, "speed") is not { } speed ||
