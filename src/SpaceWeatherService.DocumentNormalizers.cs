@@ -82,12 +82,12 @@ internal sealed partial class SpaceWeatherService
         return document.RootElement.AsRows()
             // NOAA publishes 0-9. The strict comparison also removes NaN before any sorting.
             .Where(row => Text(row, "observed") == "predicted" && Number(row, "kp") is >= 0 and <= 9)
-            .Select(row => (Time: ParseUtc(Text(row, "time_tag")), Kp: Number(row, "kp"), Condition: BoundedText(row, "noaa_scale", 32)))
+            .Select(row => (Time: ParseUtc(Text(row, "time_tag")), Kp: Number(row, "kp"), Scale: BoundedText(row, "noaa_scale", 32)))
             .Where(point => point.Time != null)
             .Select(point => new KpForecastPoint(
                 point.Time!.Value.ToString("O", CultureInfo.InvariantCulture),
                 point.Kp!.Value,
-                point.Condition))
+                point.Scale))
             .GroupBy(point => point.Time)
             .Select(group => group.OrderByDescending(point => point.Kp).First())
             .OrderBy(point => point.Time)

@@ -158,13 +158,13 @@ namespace AuPropMonFull
                     // flare is kept. A null begin stays null because lifted comparisons are false.
                     if (begin > peak || begin < peak.AddDays(-1)) begin = null;
                     if (end < peak || end > peak.AddDays(1)) end = null;
-                    string key = peak.ToString("O");
+                    string time = peak.ToString("O");
                     double? flux = Number(row, "max_xrlong");
                     // The filter above guarantees a flux between 1e-10 and 1 here.
                     string? flareClass = FlareClassFromFlux(flux!.Value);
                     return new
                     {
-                        time = key,
+                        time,
                         flux,
                         flareClass,
                         beginTime = begin?.ToString("O"),
@@ -228,9 +228,9 @@ namespace AuPropMonFull
                     // Each day is pinned to 12:00 UTC. Because of the yyyy-MM-dd form, ordinal
                     // sorting below is chronological.
                     string? date = DateTimeOffset.TryParseExact(match.Groups["date"].Value, "yyyy MMM d", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out DateTimeOffset day) ? day.ToString("yyyy-MM-dd'T'12:00:00'Z'", CultureInfo.InvariantCulture) : null;
-                    double? solarFlux = double.TryParse(match.Groups["flux"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out double value) ? value : null;
-                    double? ap = double.TryParse(match.Groups["ap"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out double value2) ? value2 : null;
-                    double? kp = double.TryParse(match.Groups["kp"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out double value3) ? value3 : null;
+                    double? solarFlux = double.TryParse(match.Groups["flux"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out double fluxValue) ? fluxValue : null;
+                    double? ap = double.TryParse(match.Groups["ap"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out double apValue) ? apValue : null;
+                    double? kp = double.TryParse(match.Groups["kp"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out double kpValue) ? kpValue : null;
                     return new { date, solarFlux, ap, kp };
                 })
                 .Where(row => row.date != null && row.solarFlux is >= 40 and <= 500 && row.ap is >= 0 and <= 400 && row.kp is >= 0 and <= 9)

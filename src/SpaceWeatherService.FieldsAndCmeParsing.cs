@@ -106,7 +106,7 @@ internal sealed partial class SpaceWeatherService
         // This is the offset of the CME direction from the Sun–Earth line, treated as flat
         // degrees. For latitude 20 and longitude 30 it is √(400+900) ≈ 36.1, so it counts as
         // Earth-directed only if the half angle is at least 36.1.
-        var latitudeVec = latitude is null || longitude is null ? (double?)null : Math.Sqrt(latitude.Value * latitude.Value + longitude.Value * longitude.Value);
+        var earthOffset = latitude is null || longitude is null ? (double?)null : Math.Sqrt(latitude.Value * latitude.Value + longitude.Value * longitude.Value);
         // Nulls are ignored, and when no kp value is present the maximum is null.
         var kpMax = new[] { Number(enlil, "kp_90"), Number(enlil, "kp_135"), Number(enlil, "kp_180") }
             .Where(value => value is not null).DefaultIfEmpty().Max();
@@ -114,31 +114,31 @@ internal sealed partial class SpaceWeatherService
         // An arrival outside the range start to start plus 10 days is discarded, which makes the
         // status "no-impact".
         if (arrivalTime is not null && (arrivalTime < start || arrivalTime > start.Value.AddDays(10))) arrivalTime = null;
-        var window = arrivalTime?.AddHours(-12);
-        var end = arrivalTime?.AddHours(12);
+        var windowStart = arrivalTime?.AddHours(-12);
+        var windowEnd = arrivalTime?.AddHours(12);
         // The window end is inclusive. With arrival at 12:00, the window runs from 00:00 to 00:00
         // the next day.
-        var status = arrivalTime is null ? "no-impact" : now < window ? "enroute"
-            : now <= end ? "arrival-window" : "passed";
-        var transitHours = Number(enlil, "estimatedDuration");
-        if (transitHours is not > 0 or > 240) transitHours = null;
+        var status = arrivalTime is null ? "no-impact" : now < windowStart ? "enroute"
+            : now <= windowEnd ? "arrival-window" : "passed";
+        var durationHours = Number(enlil, "estimatedDuration");
+        if (durationHours is not > 0 or > 240) durationHours = null;
         // A kp of 0 passes here but is turned into null when the model is built.
         if (kpMax is not >= 0 or > 9) kpMax = null;
         var peak = ParseUtc(Text(selected, "time21_5"));
         // A peak outside the range start to start plus 2 days is clamped to start, not dropped. A
         // missing peak falls back to startText later.
         if (peak is not null && (peak < start || peak > start.Value.AddDays(2))) peak = start;
-        var number = Number(item, "activeRegionNum");
+        var activeRegion = Number(item, "activeRegionNum");
         // Only whole numbers from 1 to 99999 are kept.
-        if (number is not >= 1 or > 99999 || number != Math.Truncate(number.Value)) number = null;
+        if (activeRegion is not >= 1 or > 99999 || activeRegion != Math.Truncate(activeRegion.Value)) activeRegion = null;
         return new CmeModel(id, startText, BoundedText(item, "sourceLocation", 100),
-            number, linked, speed!.Value, latitude, longitude, halfAngle,
+            activeRegion, linked, speed!.Value, latitude, longitude, halfAngle,
             BoundedText(selected, "type", 40), halfAngle >= 60,
-            latitudeVec is not null && halfAngle is not null && latitudeVec <= halfAngle.Value,
+            earthOffset is not null && halfAngle is not null && earthOffset <= halfAngle.Value,
             arrivalTime is null ? "none" : glancing ? "glancing" : "direct", arrivalTime?.ToString("O"),
-            transitHours, kpMax is > 0 ? kpMax : null,
+            durationHours, kpMax is > 0 ? kpMax : null,
             peak?.ToString("O") ?? startText, BoundedText(selected, "note", 1000) ?? BoundedText(item, "note", 1000) ?? "",
-            status, window?.ToString("O"), end?.ToString("O"), "none", null, null);
+            status, windowStart?.ToString("O"), windowEnd?.ToString("O"), "none", null, null);
     }
     private static bool SimilarDirection(CmeModel first, CmeModel second)
     {

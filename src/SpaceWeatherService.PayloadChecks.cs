@@ -128,11 +128,11 @@ sealed partial class SpaceWeatherService
         {
             var time = ParseUtc(Text(point, "time"));
             var kpLevel = Number(point, "kp");
-                // Points must rise strictly in time, from one day before the fetch to four days
-                // after it, with Kp between 0 and 9.
-                var invalid = point.ValueKind != JsonValueKind.Object || !time.HasValue
-                    || (previous.HasValue && time <= previous)
-                    || time < fetchedAt.AddDays(-1) || time > fetchedAt.AddDays(4)
+            // Points must rise strictly in time, from one day before the fetch to four days
+            // after it, with Kp between 0 and 9.
+            var invalid = point.ValueKind != JsonValueKind.Object || !time.HasValue
+                || (previous.HasValue && time <= previous)
+                || time < fetchedAt.AddDays(-1) || time > fetchedAt.AddDays(4)
                 || !kpLevel.HasValue || kpLevel < 0 || kpLevel > 9
                 || !IsNullableShortText(point, "scale", 32);
             if (invalid) return false;
@@ -268,8 +268,8 @@ sealed partial class SpaceWeatherService
             || !IsNullableUtc(stream, "time") || !IsNullableBoundedNumber(stream, "speed", 150, 3000)
             || !IsNullableBoundedNumber(stream, "baselineSpeed", 150, 3000)
             || !IsNullableBoundedNumber(stream, "speedRise", -3000, 3000)
-            || durationMinutes is not { } stayedValue || stayedValue < 0
-            || stayedValue > 720 || stayedValue != Math.Truncate(stayedValue)
+            || durationMinutes is not { } duration || duration < 0
+            || duration > 720 || duration != Math.Truncate(duration)
             || !IsBooleanValue(stream, "compression")
             || !IsBooleanValue(stream, "possibleCoronalHoleOrigin")
             || !IsShortText(stream, "source", 200);
@@ -297,7 +297,7 @@ sealed partial class SpaceWeatherService
             || Text(stream, "level") != expectedLevel
             || Text(stream, "confidence") != expectedConfidence
             || (Boolean(stream, "possibleCoronalHoleOrigin")!.Value
-                && (expectedLevel != "active" || Number(stream, "durationMinutes") is { } staySpan && staySpan < 120)))
+                && (expectedLevel != "active" || Number(stream, "durationMinutes") is { } minutes && minutes < 120)))
         {
             return false;
         }

@@ -110,7 +110,7 @@ internal sealed partial class SpaceWeatherService
         string daily,
         DateTimeOffset now)
     {
-        double? fluxKelvin = null;
+        double? solarFlux = null;
         string? recordedAt = null;
         // A single object counts as one row. Any other JSON kind yields no flux. The newest row
         // within 40–500 and at most 5 minutes ahead wins.
@@ -132,7 +132,7 @@ internal sealed partial class SpaceWeatherService
             .FirstOrDefault();
         if (flux?.Instant is not null)
         {
-            fluxKelvin = flux.Value;
+            solarFlux = flux.Value;
             recordedAt = flux.Instant.Value.ToString("O", CultureInfo.InvariantCulture);
         }
         // Daily lines start with year, month, day, then flux and sunspot columns. Rows dated over
@@ -165,16 +165,16 @@ internal sealed partial class SpaceWeatherService
             ) sunspots = sunspotNumber;
             // Daily flux is only a fallback when the JSON gave none, under the same 40–500 range.
             if (
-                fluxKelvin is null
-                && double.TryParse(row.Groups[4].Value, out var fluxScore)
-                && fluxScore is >= 40 and <= 500
-            ) fluxKelvin = fluxScore;
+                solarFlux is null
+                && double.TryParse(row.Groups[4].Value, out var dailyFlux)
+                && dailyFlux is >= 40 and <= 500
+            ) solarFlux = dailyFlux;
             // Time falls back to 20:00 UTC on the daily row's date even if neither daily value
             // passed its range.
             recordedAt ??=
                 $"{row.Groups[1].Value}-{row.Groups[2].Value}-{row.Groups[3].Value}T20:00:00Z";
         }
-        return (sunspots, fluxKelvin, recordedAt);
+        return (sunspots, solarFlux, recordedAt);
     }
 
     /// <summary>
@@ -221,7 +221,7 @@ internal sealed partial class SpaceWeatherService
             var cme = events[index];
             var start = ParseUtc(cme.StartTime);
             if (start is null) continue;
-            CmeModel? source = null;
+            CmeModel? leader = null;
             DateTimeOffset? catchTime = null;
             foreach (var candidate in events.Take(index))
             {
@@ -236,7 +236,7 @@ internal sealed partial class SpaceWeatherService
                 // The leader's head start is its speed times the start gap, closed at the speed
                 // difference. Example: 400 km/s, then 800 km/s three hours later; 400 × 10800 /
                 // 400 gives a catch 10800 s (3 h) after the second start.
-                var startGap = candidate.Speed
+                var catchSeconds = candidate.Speed
                     * (start.Value - candidateStart.Value).TotalSeconds
                     / (cme.Speed - candidate.Speed);
                 // The Earth–Sun distance in km divided by the follower's speed is its transit
@@ -245,19 +245,19 @@ internal sealed partial class SpaceWeatherService
                 var maximumTransit = 1.495978707e8 / cme.Speed;
                 // Equal start times give a gap of zero, which is rejected rather than treated as a
                 // catch.
-                if (startGap <= 0 || startGap >= maximumTransit) continue;
-                var crossing = start.Value.AddSeconds(startGap);
+                if (catchSeconds <= 0 || catchSeconds >= maximumTransit) continue;
+                var crossing = start.Value.AddSeconds(catchSeconds);
                 // Only the earliest crossing is kept. On a tie, the earlier-starting candidate
                 // stays.
                 if (catchTime is not null && crossing >= catchTime) continue;
-                source = candidate;
+                leader = candidate;
                 catchTime = crossing;
             }
-            if (source is not null && catchTime is not null)
+            if (leader is not null && catchTime is not null)
                 events[index] = cme with
                 {
                     Interaction = "overtaking",
-                    InteractsWith = source.Id,
+                    InteractsWith = leader.Id,
                     CatchTime =
                         catchTime.Value.ToString("O")
                 };
