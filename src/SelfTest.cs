@@ -66,9 +66,9 @@ internal static class SelfTest
                 return 151;
             }
 
-            string userManual = Path.Combine(root, "help");
+            string helpDirectory = Path.Combine(root, "help");
             // Only files directly inside "help" count; a folder that holds only subfolders fails.
-            if (!Directory.Exists(userManual) || !Directory.EnumerateFiles(userManual).Any())
+            if (!Directory.Exists(helpDirectory) || !Directory.EnumerateFiles(helpDirectory).Any())
             {
                 return 11;
             }
@@ -527,7 +527,7 @@ internal static class SelfTest
             // Twelve backups created one minute apart. Keeping 10 must remove the two oldest,
             // newest of the two first (01, then 00). Keeping 12 removes nothing.
             DateTime backupBaseTime = new(2026, 9, 5, 12, 0, 0, DateTimeKind.Utc);
-            (string fileName, DateTime creationTimeUtc)[] corruptBackups =
+            (string fileName, DateTime lastWriteUtc)[] corruptBackups =
                 Enumerable.Range(0, 12)
                     .Select(index =>
                         ($"backup-{index:00}.serult",
@@ -804,22 +804,22 @@ internal static class SelfTest
                 return 53;
             }
 
-            string synthesisKey = new('K', 40);
-            string? protectedKey = SecretProtection.Protect(synthesisKey);
+            string plainKey = new('K', 40);
+            string? protectedKey = SecretProtection.Protect(plainKey);
             // When protection returns null, this check is skipped. Otherwise the serialised state
             // must not hold the plain key, and the protected form must round-trip to it.
             if (protectedKey is not null)
             {
                 DesktopState secretState = new()
                 {
-                    NasaApiKey = synthesisKey,
+                    NasaApiKey = plainKey,
                     NasaApiKeyProtected = protectedKey
                 };
                 DesktopStateValidator.PrepareSecretsForSave(secretState);
                 string serialized = JsonSerializer.Serialize(secretState);
-                if (serialized.Contains(synthesisKey, StringComparison.Ordinal) ||
+                if (serialized.Contains(plainKey, StringComparison.Ordinal) ||
                     SecretProtection.Unprotect(
-                        secretState.NasaApiKeyProtected) != synthesisKey)
+                        secretState.NasaApiKeyProtected) != plainKey)
                 {
                     return 54;
                 }
@@ -951,77 +951,77 @@ internal static class SelfTest
 
             // [..^1] drops the closing brace so that extra root properties can be appended. This
             // depends on the canonical text ending in '}' once trimmed.
-            string canonicalMetaJson = canonicalJson.Trim();
-            string metaJson = canonicalMetaJson[..^1] + ",\"dataQuality\":{\"xray\":{\"status\":\"fresh\",\"ageMinutes\":1},\"kp\":{\"status\":\"fresh\",\"ageMinutes\":2},\"hp30\":{\"status\":\"missing\",\"ageMinutes\":null},\"solarWind\":{\"status\":\"fresh\",\"ageMinutes\":1},\"magnetic\":{\"status\":\"stale\",\"ageMinutes\":20},\"solarIndices\":{\"status\":\"fresh\",\"ageMinutes\":60}}}";
+            string trimmedCanonicalJson = canonicalJson.Trim();
+            string qualityJson = trimmedCanonicalJson[..^1] + ",\"dataQuality\":{\"xray\":{\"status\":\"fresh\",\"ageMinutes\":1},\"kp\":{\"status\":\"fresh\",\"ageMinutes\":2},\"hp30\":{\"status\":\"missing\",\"ageMinutes\":null},\"solarWind\":{\"status\":\"fresh\",\"ageMinutes\":1},\"magnetic\":{\"status\":\"stale\",\"ageMinutes\":20},\"solarIndices\":{\"status\":\"fresh\",\"ageMinutes\":60}}}";
             // An unknown status, a negative or fractional age, a "missing" entry that has an age,
             // and an xray age of 16 minutes while marked fresh are each rejected.
-            if (!SpaceWeatherService.HasCompleteCoreData(metaJson) ||
+            if (!SpaceWeatherService.HasCompleteCoreData(qualityJson) ||
                 SpaceWeatherService.HasCompleteCoreData(
-                    metaJson.Replace("\"status\":\"stale\"", "\"status\":\"ismeretlen\"",
+                    qualityJson.Replace("\"status\":\"stale\"", "\"status\":\"ismeretlen\"",
                         StringComparison.Ordinal)) ||
                 SpaceWeatherService.HasCompleteCoreData(
-                    metaJson.Replace("\"ageMinutes\":20", "\"ageMinutes\":-1",
+                    qualityJson.Replace("\"ageMinutes\":20", "\"ageMinutes\":-1",
                         StringComparison.Ordinal)) ||
                 SpaceWeatherService.HasCompleteCoreData(
-                    metaJson.Replace("\"status\":\"missing\",\"ageMinutes\":null",
+                    qualityJson.Replace("\"status\":\"missing\",\"ageMinutes\":null",
                         "\"status\":\"missing\",\"ageMinutes\":0",
                         StringComparison.Ordinal)) ||
                 SpaceWeatherService.HasCompleteCoreData(
-                    metaJson.Replace("\"ageMinutes\":20", "\"ageMinutes\":20.5",
+                    qualityJson.Replace("\"ageMinutes\":20", "\"ageMinutes\":20.5",
                         StringComparison.Ordinal)) ||
                 SpaceWeatherService.HasCompleteCoreData(
-                    metaJson.Replace("\"xray\":{\"status\":\"fresh\",\"ageMinutes\":1}",
+                    qualityJson.Replace("\"xray\":{\"status\":\"fresh\",\"ageMinutes\":1}",
                         "\"xray\":{\"status\":\"fresh\",\"ageMinutes\":16}",
                         StringComparison.Ordinal)))
             {
                 return 111;
             }
 
-            string validPhenomenaJson = canonicalMetaJson[..^1] + ",\"flares\":[{\"time\":\"2026-08-30T20:00:00Z\",\"flux\":0.00001,\"flareClass\":\"M1.0\",\"beginTime\":null,\"endTime\":null,\"satellite\":19}],\"kpForecast\":[{\"time\":\"2026-09-01T03:00:00Z\",\"kp\":4,\"scale\":null}]}";
-            string mismatchedClass = validPhenomenaJson.Replace(
+            string validFlareAndForecastJson = trimmedCanonicalJson[..^1] + ",\"flares\":[{\"time\":\"2026-08-30T20:00:00Z\",\"flux\":0.00001,\"flareClass\":\"M1.0\",\"beginTime\":null,\"endTime\":null,\"satellite\":19}],\"kpForecast\":[{\"time\":\"2026-09-01T03:00:00Z\",\"kp\":4,\"scale\":null}]}";
+            string mismatchedClass = validFlareAndForecastJson.Replace(
                 "\"flareClass\":\"M1.0\"",
                 "\"flareClass\":\"X1.0\"",
                 StringComparison.Ordinal);
-            string overlongClass = validPhenomenaJson.Replace(
+            string overlongClass = validFlareAndForecastJson.Replace(
                 "\"flareClass\":\"M1.0\"",
                 "\"flareClass\":\"" + new string('M', 33) + "\"",
                 StringComparison.Ordinal);
-            string invalidIntegerProperty = validPhenomenaJson.Replace(
+            string invalidIntegerProperty = validFlareAndForecastJson.Replace(
                 "\"satellite\":19",
                 "\"satellite\":101",
                 StringComparison.Ordinal);
-            string invalidStringProperty = validPhenomenaJson.Replace(
+            string invalidStringProperty = validFlareAndForecastJson.Replace(
                 "\"satellite\":19",
                 "\"satellite\":\"GOES\"",
                 StringComparison.Ordinal);
-            string invalidForecastKp = validPhenomenaJson.Replace(
+            string invalidForecastKp = validFlareAndForecastJson.Replace(
                 "\"kp\":4",
                 "\"kp\":14",
                 StringComparison.Ordinal);
             // This adds a second kpForecast row with the same time as the first, so equal times
             // must be rejected, not only descending ones.
-            string notAscendingFlares = validPhenomenaJson.Replace(
+            string notAscendingKp = validFlareAndForecastJson.Replace(
                 "]}", ",{\"time\":\"2026-09-01T03:00:00Z\",\"kp\":5,\"scale\":null}]}",
                 StringComparison.Ordinal);
             // This adds a second flare row with the same time as the first, so flare times must
             // also be strictly increasing.
-            string notAscendingKp = validPhenomenaJson.Replace(
+            string notAscendingFlares = validFlareAndForecastJson.Replace(
                 "}],\"kpForecast\"",
                 "},{\"time\":\"2026-08-30T20:00:00Z\",\"flux\":0.00002,\"flareClass\":\"M2.0\",\"beginTime\":null,\"endTime\":null,\"satellite\":19}],\"kpForecast\"",
                 StringComparison.Ordinal);
-            if (!SpaceWeatherService.HasCompleteCoreData(validPhenomenaJson) ||
+            if (!SpaceWeatherService.HasCompleteCoreData(validFlareAndForecastJson) ||
                 SpaceWeatherService.HasCompleteCoreData(invalidStringProperty) ||
                 SpaceWeatherService.HasCompleteCoreData(invalidIntegerProperty) ||
                 SpaceWeatherService.HasCompleteCoreData(mismatchedClass) ||
                 SpaceWeatherService.HasCompleteCoreData(overlongClass) ||
                 SpaceWeatherService.HasCompleteCoreData(invalidForecastKp) ||
-                SpaceWeatherService.HasCompleteCoreData(notAscendingFlares) ||
-                SpaceWeatherService.HasCompleteCoreData(notAscendingKp))
+                SpaceWeatherService.HasCompleteCoreData(notAscendingKp) ||
+                SpaceWeatherService.HasCompleteCoreData(notAscendingFlares))
             {
                 return 112;
             }
 
-            string validSolarEventsJson = canonicalMetaJson[..^1] +
+            string validSolarEventsJson = trimmedCanonicalJson[..^1] +
                 ",\"solarEvents\":[{\"id\":\"2026-08-30T20:00:00-FLR-001\",\"time\":\"2026-08-30T20:00:00Z\",\"activeRegion\":4524,\"flareClass\":\"M1.0\"}]}";
             string invalidOptionalRegion = validSolarEventsJson.Replace(
                 "\"activeRegion\":4524",
@@ -1038,7 +1038,7 @@ internal static class SelfTest
                 return 149;
             }
 
-            string validSunJson = canonicalMetaJson[..^1] + ",\"solarSummary\":{\"sunspotNumber\":120,\"solarFlux\":145,\"time\":\"2026-08-30T20:00:00Z\"},\"outlook27\":{\"issued\":\"2026 Aug 31\",\"issuedAt\":\"2026-08-31T00:00:00Z\",\"source\":\"NOAA\",\"points\":[{\"date\":\"2026-09-01T12:00:00Z\",\"solarFlux\":150,\"ap\":20,\"kp\":4}]}}";
+            string validSunJson = trimmedCanonicalJson[..^1] + ",\"solarSummary\":{\"sunspotNumber\":120,\"solarFlux\":145,\"time\":\"2026-08-30T20:00:00Z\"},\"outlook27\":{\"issued\":\"2026 Aug 31\",\"issuedAt\":\"2026-08-31T00:00:00Z\",\"source\":\"NOAA\",\"points\":[{\"date\":\"2026-09-01T12:00:00Z\",\"solarFlux\":150,\"ap\":20,\"kp\":4}]}}";
             string invalidSolarFlux = validSunJson.Replace(
                 "\"solarFlux\":145",
                 "\"solarFlux\":900",
@@ -1059,12 +1059,12 @@ internal static class SelfTest
                 return 113;
             }
 
-            string validShockJson = canonicalMetaJson[..^1] + ",\"shock\":{\"score\":40,\"level\":\"watch\",\"time\":\"2026-08-31T00:00:00Z\",\"source\":\"NOAA\",\"windSource\":\"NOAA\",\"magSource\":\"NOAA\",\"activeSelection\":true,\"sourceAligned\":true,\"transitMinutes\":60,\"earthEta\":\"2026-08-31T01:00:00Z\",\"speedJump\":50,\"densityRatio\":2,\"btJump\":3,\"pressure\":4,\"pressureRatio\":2,\"density\":5,\"bz\":-4,\"bt\":8,\"quality\":1},\"highSpeedStream\":{\"level\":\"active\",\"score\":100,\"confidence\":\"high\",\"time\":\"2026-08-31T00:00:00Z\",\"speed\":600,\"baselineSpeed\":400,\"speedRise\":200,\"durationMinutes\":180,\"compression\":true,\"possibleCoronalHoleOrigin\":true,\"source\":\"NOAA\"}}";
-            string missingSyntheticRaceFlag = validShockJson.Replace(
+            string validShockJson = trimmedCanonicalJson[..^1] + ",\"shock\":{\"score\":40,\"level\":\"watch\",\"time\":\"2026-08-31T00:00:00Z\",\"source\":\"NOAA\",\"windSource\":\"NOAA\",\"magSource\":\"NOAA\",\"activeSelection\":true,\"sourceAligned\":true,\"transitMinutes\":60,\"earthEta\":\"2026-08-31T01:00:00Z\",\"speedJump\":50,\"densityRatio\":2,\"btJump\":3,\"pressure\":4,\"pressureRatio\":2,\"density\":5,\"bz\":-4,\"bt\":8,\"quality\":1},\"highSpeedStream\":{\"level\":\"active\",\"score\":100,\"confidence\":\"high\",\"time\":\"2026-08-31T00:00:00Z\",\"speed\":600,\"baselineSpeed\":400,\"speedRise\":200,\"durationMinutes\":180,\"compression\":true,\"possibleCoronalHoleOrigin\":true,\"source\":\"NOAA\"}}";
+            string missingSourceAligned = validShockJson.Replace(
                 "\"sourceAligned\":true,",
                 "",
                 StringComparison.Ordinal);
-            string invalidSyntheticRaceFlag = validShockJson.Replace(
+            string invalidSourceAligned = validShockJson.Replace(
                 "\"sourceAligned\":true",
                 "\"sourceAligned\":\"igen\"",
                 StringComparison.Ordinal);
@@ -1076,7 +1076,7 @@ internal static class SelfTest
                 "\"level\":\"watch\"",
                 "\"level\":\"quiet\"",
                 StringComparison.Ordinal);
-            string staleHighSpeedScore = validShockJson.Replace(
+            string mismatchedHighSpeedScore = validShockJson.Replace(
                 "\"score\":100",
                 "\"score\":99",
                 StringComparison.Ordinal);
@@ -1084,7 +1084,7 @@ internal static class SelfTest
                 "\"durationMinutes\":180",
                 "\"durationMinutes\":900",
                 StringComparison.Ordinal);
-            string invalidStreamExtra = validShockJson.Replace(
+            string invalidShockDensity = validShockJson.Replace(
                 "\"density\":5",
                 "\"density\":5000",
                 StringComparison.Ordinal);
@@ -1092,13 +1092,13 @@ internal static class SelfTest
             // with the score (40 is not "quiet"), and a stream score of 99 with the other stream
             // fields unchanged is rejected.
             if (!SpaceWeatherService.HasCompleteCoreData(validShockJson) ||
-                !SpaceWeatherService.HasCompleteCoreData(missingSyntheticRaceFlag) ||
-                SpaceWeatherService.HasCompleteCoreData(invalidSyntheticRaceFlag) ||
+                !SpaceWeatherService.HasCompleteCoreData(missingSourceAligned) ||
+                SpaceWeatherService.HasCompleteCoreData(invalidSourceAligned) ||
                 SpaceWeatherService.HasCompleteCoreData(outOfRangeScore) ||
                 SpaceWeatherService.HasCompleteCoreData(mismatchedLevel) ||
-                SpaceWeatherService.HasCompleteCoreData(staleHighSpeedScore) ||
+                SpaceWeatherService.HasCompleteCoreData(mismatchedHighSpeedScore) ||
                 SpaceWeatherService.HasCompleteCoreData(invalidStreamDuration) ||
-                SpaceWeatherService.HasCompleteCoreData(invalidStreamExtra))
+                SpaceWeatherService.HasCompleteCoreData(invalidShockDensity))
             {
                 return 114;
             }
@@ -1115,7 +1115,7 @@ internal static class SelfTest
                 return 108;
             }
 
-            string canonicalDiagnosticsJson = canonicalMetaJson[..^1] +
+            string canonicalDiagnosticsJson = trimmedCanonicalJson[..^1] +
                 ",\"sourceStatus\":[{\"source\":\"services.swpc.noaa.gov/json\",\"status\":\"ok\",\"lastSuccess\":\"2026-08-31T00:00:00Z\",\"lastFailure\":null,\"durationMilliseconds\":120,\"error\":null}]}";
             string invalidDuration = canonicalDiagnosticsJson.Replace(
                 "\"durationMilliseconds\":120",
@@ -1141,10 +1141,10 @@ internal static class SelfTest
 
             // This uses the real clock, so the timestamp is always one hour past the moment of the
             // check.
-            DateTimeOffset futureDropped = DateTimeOffset.UtcNow.AddHours(1);
+            DateTimeOffset futureFetchedAt = DateTimeOffset.UtcNow.AddHours(1);
             string futureFetchedJson = validJson.Replace(
                 "\"fetchedAt\":\"2026-08-31T00:00:00Z\"",
-                $"\"fetchedAt\":\"{futureDropped:O}\"",
+                $"\"fetchedAt\":\"{futureFetchedAt:O}\"",
                 StringComparison.Ordinal);
             if (SpaceWeatherService.HasCompleteCoreData(futureFetchedJson))
             {
@@ -1265,7 +1265,7 @@ internal static class SelfTest
             // The CME rows come from the parser output above. The replacements below that target
             // "activeRegion":null only take effect if that output contains exactly that compact
             // text; otherwise the variant equals the valid JSON and the check returns 115.
-            string validCmeJson = canonicalMetaJson[..^1] + ",\"cmes\":" +
+            string validCmeJson = trimmedCanonicalJson[..^1] + ",\"cmes\":" +
                 cmeDocument.RootElement.GetRawText() + "}";
             string implausibleSpeed = validCmeJson.Replace(
                 "\"speed\":1000",
@@ -1332,7 +1332,7 @@ internal static class SelfTest
                 390, 370, 20, false, 0, null, "teszt");
             HighSpeedStreamModel possibleCoronalHole = SpaceWeatherService.ClassifyHighSpeedStream(
                 625, 390, 180, true, 25, null, "teszt");
-            HighSpeedStreamModel staleCoronalHole = SpaceWeatherService.ClassifyHighSpeedStream(
+            HighSpeedStreamModel shockDrivenStream = SpaceWeatherService.ClassifyHighSpeedStream(
                 625, 390, 180, true, 80, null, "teszt");
             if (weakHighSpeed.Level != "quiet" ||
                 weakHighSpeed.PossibleCoronalHoleOrigin)
@@ -1347,7 +1347,7 @@ internal static class SelfTest
                 return 81;
             }
 
-            if (staleCoronalHole.PossibleCoronalHoleOrigin)
+            if (shockDrivenStream.PossibleCoronalHoleOrigin)
             {
                 return 82;
             }
@@ -1374,13 +1374,13 @@ internal static class SelfTest
                 return 96;
             }
 
-            using JsonDocument shockModel = JsonDocument.Parse(
+            using JsonDocument streamDocument = JsonDocument.Parse(
                 SpaceWeatherService.SerializeHighSpeedStreamForTest(possibleCoronalHole));
             // Serialised names must be camelCase; a "Level" property would mean the default naming
             // leaked through.
-            if (!shockModel.RootElement.TryGetProperty("level", out JsonElement shockLevel) ||
-                shockLevel.GetString() != "active" ||
-                shockModel.RootElement.TryGetProperty("Level", out _))
+            if (!streamDocument.RootElement.TryGetProperty("level", out JsonElement streamLevel) ||
+                streamLevel.GetString() != "active" ||
+                streamDocument.RootElement.TryGetProperty("Level", out _))
             {
                 return 83;
             }
@@ -1785,7 +1785,7 @@ internal static class SelfTest
                 2026 09 05 140 111 0
                 2026 09 04 130 99 0
                 """, solarNow));
-            using JsonDocument invalidSolarDocument = JsonDocument.Parse(
+            using JsonDocument arraySolarDocument = JsonDocument.Parse(
                 SpaceWeatherService.SolarSummaryForTest("""
                 [{"time_tag":"2026-09-05T11:00:00Z","flux":160},
                  {"time_tag":"2026-09-05T09:00:00Z","flux":150}]
@@ -1797,7 +1797,7 @@ internal static class SelfTest
             // last by position.
             if (solarDocument.RootElement.GetProperty("flux").GetDouble() != 155 ||
                 solarDocument.RootElement.GetProperty("sunspots").GetDouble() != 111 ||
-                invalidSolarDocument.RootElement.GetProperty("flux").GetDouble() != 160)
+                arraySolarDocument.RootElement.GetProperty("flux").GetDouble() != 160)
             {
                 return 134;
             }
