@@ -120,10 +120,9 @@ internal static class DesktopStateValidator
     internal static string NormalizeNasaApiKey(string? value)
     {
         string candidate = value?.Trim() ?? "";
-        int length = candidate.Length;
         // Only 20 to 128 ASCII letters, digits, '-' or '_' count as a key; anything else means no
         // key.
-        if (length is < 20 or > 128 || !candidate.All(character => char.IsAsciiLetterOrDigit(character) || character is '-' or '_'))
+        if (candidate.Length is < 20 or > 128 || !candidate.All(character => char.IsAsciiLetterOrDigit(character) || character is '-' or '_'))
             return "";
         return candidate;
     }

@@ -1,19 +1,4 @@
-using System;
-using System.Collections.Concurrent;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.NetworkInformation;
-using System.Runtime.Versioning;
 using System.Text.Json;
-using System.Windows;
-using System.Windows.Media;
-using Drawing = System.Drawing;
-using Microsoft.Win32;
-using WinForms = System.Windows.Forms;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using Microsoft.Web.WebView2.Core;
-using System.IO.Compression;
 using System.Text.Json.Serialization;
 
 namespace AuPropMonFull;

@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Controls;
 
 namespace AuPropMonFull
 {
@@ -8,7 +7,7 @@ namespace AuPropMonFull
     /// </summary>
     internal sealed record SpaceWeatherResult(string Json, bool FromCache);
 
-    /// <summary>Résultat HMI : octets de l'image + origine cache/réseau + instant d'enregistrement.</summary>
+    /// <summary>The HMI image bytes, whether they came from the cache or the network, and when they were saved.</summary>
     internal sealed record HmiImageResult(byte[] Bytes, bool FromCache, DateTimeOffset SavedAt);
 
     /// <summary>

@@ -1,21 +1,7 @@
-using System;
-using System.Collections.Concurrent;
-using System.Diagnostics.Eventing.Reader;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Effects;
-using Microsoft.Win32;
 
 namespace AuPropMonFull
 {
